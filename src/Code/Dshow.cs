@@ -192,7 +192,7 @@ namespace AgentService.Code
                     {
                         double frameRate = 0;
                         if (videoProcAmpData.AvgTimePerFrame > 0)
-                            frameRate = 10000000 / videoProcAmpData.AvgTimePerFrame;
+                            frameRate = 10000000.0 / videoProcAmpData.AvgTimePerFrame;
                         res.Add(new VideoOption(new System.Drawing.Size(videoProcAmpData.BmiHeader.Width, videoProcAmpData.BmiHeader.Height), $"{frameRate:0.00}",                       16));
                     }
 

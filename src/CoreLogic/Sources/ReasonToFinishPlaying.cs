@@ -1,0 +1,8 @@
+namespace CoreLogic.Sources
+{
+    public enum ReasonToFinishPlaying
+    {
+        StoppedByUser,
+        DeviceLost
+    }
+}
