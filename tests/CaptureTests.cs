@@ -61,10 +61,17 @@ namespace AgentService.Tests
             {
                 if (!File.Exists(path))
                     return false;
-                using (var reader = new WaveFileReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                try
                 {
-                    format = reader.WaveFormat;
-                    return (length = reader.Length) > 0;
+                    using (var reader = new WaveFileReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    {
+                        format = reader.WaveFormat;
+                        return (length = reader.Length) > 0;
+                    }
+                }
+                catch (Exception e) when (e is FormatException || e is EndOfStreamException)
+                {
+                    return false; // created, and its header not yet written by the first flush
                 }
             }, 10000), "no audio recorded");
             firstLength = length;
@@ -80,7 +87,7 @@ namespace AgentService.Tests
             var camera = DeviceList.Devices["cam"];
             Assert.Equal("Test Camera", camera.Name);
             Assert.Equal(new[] { "64x48@29.97", "32x24@25.00" }, camera.VideoOptions.Select(o => $"{o.Size.Width}x{o.Size.Height}@{o.FrameRate}"));
-            Assert.Equal(new[] { "16000x16x2" }, DeviceList.Devices["mic"].AudioOptions.Skip(1).Select(o => $"{o.SampleRate}x{o.BitsPerSample}x{o.Channels}"));
+            Assert.Equal(new[] { "8000x8x1", "16000x16x2", "11025x8x1" }, DeviceList.Devices["mic"].AudioOptions.Select(o => $"{o.SampleRate}x{o.BitsPerSample}x{o.Channels}"));
         }
 
         [Fact]
@@ -110,7 +117,7 @@ namespace AgentService.Tests
 
             using (var snapshot = Snapshot("past-end"))
                 Assert.Equal(new Size(64, 48), snapshot.Size);
-            Assert.Equal(16000, RecordedFormat("past-end", out _).SampleRate);
+            Assert.Equal(11025, RecordedFormat("past-end", out _).SampleRate);
             agent.StopCapture();
         }
 
@@ -146,13 +153,13 @@ namespace AgentService.Tests
         [Fact]
         public void AudioCapture_RecordsTheChosenFormat_InAbout100msBuffers_UntilStopped()
         {
-            var agent = Start("", Microphone("chosen", "mic/opt/0"));
+            var agent = Start("", Microphone("chosen", "mic/opt/1"));
             var stream = agent.AudioStreams[0].EDS;
 
             var format = RecordedFormat("chosen", out var firstLength);
-            Assert.Equal(new WaveFormat(8000, 8, 1), stream.InFormat);
+            Assert.Equal(new WaveFormat(16000, 16, 2), stream.InFormat);
             Assert.Equal(stream.InFormat, format);
-            Assert.True(firstLength % 800 == 0 && firstLength < 4000, $"first buffers: {firstLength} bytes");
+            Assert.True(firstLength % 6400 == 0 && firstLength < 32000, $"first buffers: {firstLength} bytes");
 
             agent.StopCapture();
             Assert.Equal(ReasonToFinishPlaying.StoppedByUser, stream.FinishReason);
