@@ -108,6 +108,13 @@ namespace AgentService.Tests
 
             agent.StopCapture();
             Assert.Equal(ReasonToFinishPlaying.StoppedByUser, stream.FinishReason);
+
+            // A Stop at once after a new Start ends that run too.
+            Statics.ShuttingDown = false;
+            stream.FinishReason = null;
+            agent.VideoStreams[0].Start();
+            agent.VideoStreams[0].Stop(ReasonToFinishPlaying.StoppedByUser);
+            Assert.True(SpinWait.SpinUntil(() => stream.FinishReason != null, 5000), "camera did not stop");
         }
 
         [Fact]
@@ -163,6 +170,13 @@ namespace AgentService.Tests
 
             agent.StopCapture();
             Assert.Equal(ReasonToFinishPlaying.StoppedByUser, stream.FinishReason);
+
+            // A Stop at once after a new Start ends that run too.
+            Statics.ShuttingDown = false;
+            stream.FinishReason = null;
+            agent.AudioStreams[0].Start();
+            agent.AudioStreams[0].Stop(ReasonToFinishPlaying.StoppedByUser);
+            Assert.True(SpinWait.SpinUntil(() => stream.FinishReason != null, 5000), "microphone did not stop");
         }
 
         [Fact]

@@ -44,7 +44,9 @@ namespace AgentService.ExternalStreams
                 return;
             _stopRequested = true;
             _res = res;
-            _abort?.Set();
+            // Init closes the event when its run ends, so a Stop that comes just then finds it
+            // closed, and has nothing left to stop.
+            try { _abort?.Set(); } catch (ObjectDisposedException) { }
         }
 
         public void Start()
@@ -58,6 +60,8 @@ namespace AgentService.ExternalStreams
             // straight away.
             _lastFrame = DateTime.UtcNow;
             _stopRequested = false;
+            // Made before the task, so that a Stop right after Start reaches the run's event.
+            _abort = new ManualResetEvent(false);
             int propIndex = 0;
             // The source name may end in "/opt/N" to pick a capability index, e.g. "dev/opt/2"
             // gives moniker "dev" and index 2. A suffix that is not a number throws here, before
@@ -91,7 +95,6 @@ namespace AgentService.ExternalStreams
                 return;
             }
 
-            _abort = new ManualResetEvent(false);
             AudioGrabber grabber = null;
             ICaptureGraphBuilder2 captureGraph = null;
             IFilterGraph2 graph = null;

@@ -46,7 +46,9 @@ namespace AgentService.ExternalStreams
                 return;
             _stopRequested = true;
             _res = res;
-            _abort?.Set();
+            // Init closes the event when its run ends, so a Stop that comes just then finds it
+            // closed, and has nothing left to stop.
+            try { _abort?.Set(); } catch (ObjectDisposedException) { }
         }
 
         public void Start()
@@ -57,6 +59,10 @@ namespace AgentService.ExternalStreams
                 return;
             _lastFrame = DateTime.UtcNow;
             _stopRequested = false;
+            // A fresh event replaces the one the constructor made, and the one that was closed at
+            // the end of an earlier run. It is made before the task, so that a Stop right after
+            // Start reaches it.
+            _abort = new ManualResetEvent(false);
 
             // The configured substream holds the device path (moniker) that Dshow.LoadDevices
             // keyed each device by.
@@ -107,9 +113,6 @@ namespace AgentService.ExternalStreams
                 return;
             }
 
-            // A fresh event replaces the one the constructor made, and the one that was closed at
-            // the end of an earlier run.
-            _abort = new ManualResetEvent(false);
             VideoGrabber callback = null;
             ICaptureGraphBuilder2 capGraph = null;
             IFilterGraph2 graph = null;
@@ -315,7 +318,7 @@ namespace AgentService.ExternalStreams
             EDS.PlayFinished(_res);
 
             // Closed only after PlayFinished. Stop then sees null and skips Set, through the
-            // null-conditional operator.
+            // null-conditional operator, or finds it closed if it read the field just before.
             _abort.Close();
             _abort = null;
         }
