@@ -134,6 +134,7 @@ namespace AgentService.Code
                     // Reads the format block as WaveFormatEx. This assumes each audio pin type
                     // carries a WAVEFORMATEX.
                     Marshal.PtrToStructure(mediaTypes[0].formatPtr, waveFormatData);
+                    DsUtils.FreeAMMediaType(mediaTypes[0]);
 
                     if (waveFormatData.nChannels > 0)
                     {
@@ -143,6 +144,10 @@ namespace AgentService.Code
                     // Next iteration...
                     ThrowIfFail("mediaTypeEnum.Next loop", mediaTypeEnum.Next(1, mediaTypes, IntPtr.Zero));
                 }
+                Marshal.ReleaseComObject(mediaTypeEnum);
+                Marshal.ReleaseComObject(audioOutputPin);
+                Marshal.ReleaseComObject(sourceFilter);
+                Marshal.ReleaseComObject(graph);
                 
             }
             catch (Exception ex)
@@ -187,6 +192,7 @@ namespace AgentService.Code
                 {
 
                     Marshal.PtrToStructure(mediaTypes[0].formatPtr, videoProcAmpData);
+                    DsUtils.FreeAMMediaType(mediaTypes[0]);
 
                     if (videoProcAmpData.BmiHeader.Size > 0 && videoProcAmpData.BmiHeader.BitCount > 0)
                     {
@@ -199,6 +205,10 @@ namespace AgentService.Code
                     // Next iteration...
                     ThrowIfFail("mediaTypeEnum.Next loop", mediaTypeEnum.Next(1, mediaTypes, IntPtr.Zero));
                 }
+                Marshal.ReleaseComObject(mediaTypeEnum);
+                Marshal.ReleaseComObject(videoOutputPin);
+                Marshal.ReleaseComObject(sourceFilter);
+                Marshal.ReleaseComObject(graph);
                 
             }
             catch (Exception ex)

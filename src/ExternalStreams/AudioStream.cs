@@ -155,6 +155,7 @@ namespace AgentService.ExternalStreams
                         };
                         pConfig.SuggestAllocatorProperties(pProp);
                     }
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(cpPin);
                 }
                 else
                 {
@@ -172,6 +173,7 @@ namespace AgentService.ExternalStreams
 
                 // The grabber accepts only the format read back from the device.
                 grabberSamp.SetMediaType(media);
+                DsUtils.FreeAMMediaType(media);
                 // Samples are not kept by the grabber; they reach the code only through the
                 // callback.
                 grabberSamp.SetBufferSamples(false);
@@ -187,6 +189,7 @@ namespace AgentService.ExternalStreams
                     // Mode 1 selects BufferCB, so SampleCB is never used for data.
                     grabberSamp.SetCallback(grabber, 1);
                 }
+                DsUtils.FreeAMMediaType(media);
 
                 var mediaCtrl = (IMediaControl)graph;
                 IMediaEventEx mediaEvent = (IMediaEventEx)graph;

@@ -168,6 +168,7 @@ namespace AgentService.ExternalStreams
                             while (mt.Length > 0 && mt[0] != null)
                             {
                                 Marshal.PtrToStructure(mt[0].formatPtr, v);
+                                DsUtils.FreeAMMediaType(mt[0]);
                                 if (v.BmiHeader.Size > 0 && v.BmiHeader.BitCount > 0)
                                 {
                                     if (bestMtIndex == propIndex)
@@ -187,6 +188,8 @@ namespace AgentService.ExternalStreams
                             Marshal.FreeCoTaskMem(pSCC);
                             videoStreamConfig.SetFormat(m);
                             DsUtils.FreeAMMediaType(m);
+                            Marshal.ReleaseComObject(ipEnum);
+                            Marshal.ReleaseComObject(sourcePin);
                         }
                     }
                 }
@@ -230,6 +233,7 @@ namespace AgentService.ExternalStreams
                     // positive value and the frame is marked for flipping instead.
                     callback = new VideoGrabber(this, new Size(header.BmiHeader.Width, Math.Abs(header.BmiHeader.Height)));
                     callback.NeedInvert = header.BmiHeader.Height > 0;
+                    DsUtils.FreeAMMediaType(videoMt);
                     sampleGrabberI.SetCallback(callback, 1);
                 }
 

@@ -1,6 +1,6 @@
 // Part of the DirectShow stand-in. Mono's Marshal.ReleaseComObject refuses every object that is not
-// a real COM object, and the stand-in's objects are plain managed ones. These two classes stand in
-// the namespaces where the capture code's calls find them first (VideoStream's plain Marshal,
+// a real COM object, and the stand-in's objects are plain managed ones. These classes stand in the
+// namespaces where the code's calls find them first (VideoStream's and Dshow's plain Marshal,
 // AudioStream's System.Runtime.InteropServices.Marshal). They pass each call on to the framework's
 // Marshal, except that ReleaseComObject releases a stand-in object itself.
 using System;
@@ -34,6 +34,11 @@ namespace AgentService.ExternalStreams
 }
 
 namespace AgentService.ExternalStreams.System.Runtime.InteropServices
+{
+    public class Marshal : ExternalStreams.Marshal { }
+}
+
+namespace AgentService.Code
 {
     public class Marshal : ExternalStreams.Marshal { }
 }
