@@ -213,6 +213,7 @@ namespace AgentService.ExternalStreams
                                 case EventCode.PleaseReOpen:
                                 case EventCode.ErrorAbortEx:
                                     _res = ReasonToFinishPlaying.DeviceLost;
+                                    _abort?.Set();
                                     break;
                             }
                         }

@@ -19,7 +19,7 @@ namespace AgentService.ExternalStreams
     /// <summary>
     /// Capture source that runs a DirectShow graph on a long-running task and hands RGB24 frames to
     /// the owning external stream. The graph is stopped when Stop is called, when the app shuts
-    /// down, or when no frame arrives for six seconds.
+    /// down, when the graph reports an error, or when no frame arrives for six seconds.
     /// </summary>
     internal class VideoStream : VideoBase
     {
@@ -262,6 +262,7 @@ namespace AgentService.ExternalStreams
                                  case EventCode.ErrorAbortEx:
                                     
                                         _res = ReasonToFinishPlaying.StoppedByUser;
+                                        _abort?.Set();
                                    
                                      break;
                              }
