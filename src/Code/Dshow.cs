@@ -179,7 +179,7 @@ namespace AgentService.Code
                 if (videoOutputPin == null)
                     return res;
 
-                var videoProcAmpData = new VideoInfoHeader();
+                var videoFormatData = new VideoInfoHeader();
 
                 ThrowIfFail(nameof(videoOutputPin.EnumMediaTypes),
                     videoOutputPin.EnumMediaTypes(out var mediaTypeEnum));
@@ -191,15 +191,15 @@ namespace AgentService.Code
                 while (mediaTypes.Length > 0 && mediaTypes[0] != null)
                 {
 
-                    Marshal.PtrToStructure(mediaTypes[0].formatPtr, videoProcAmpData);
+                    Marshal.PtrToStructure(mediaTypes[0].formatPtr, videoFormatData);
                     DsUtils.FreeAMMediaType(mediaTypes[0]);
 
-                    if (videoProcAmpData.BmiHeader.Size > 0 && videoProcAmpData.BmiHeader.BitCount > 0)
+                    if (videoFormatData.BmiHeader.Size > 0 && videoFormatData.BmiHeader.BitCount > 0)
                     {
                         double frameRate = 0;
-                        if (videoProcAmpData.AvgTimePerFrame > 0)
-                            frameRate = 10000000.0 / videoProcAmpData.AvgTimePerFrame;
-                        res.Add(new VideoOption(new System.Drawing.Size(videoProcAmpData.BmiHeader.Width, videoProcAmpData.BmiHeader.Height), $"{frameRate:0.00}",                       16));
+                        if (videoFormatData.AvgTimePerFrame > 0)
+                            frameRate = 10000000.0 / videoFormatData.AvgTimePerFrame;
+                        res.Add(new VideoOption(new System.Drawing.Size(videoFormatData.BmiHeader.Width, videoFormatData.BmiHeader.Height), $"{frameRate:0.00}", 16));
                     }
 
                     // Next iteration...
