@@ -98,26 +98,26 @@ namespace AgentService.ExternalStreams
             AudioGrabber grabber = null;
             ICaptureGraphBuilder2 captureGraph = null;
             IFilterGraph2 graph = null;
-            object o = null;
+            object sourceObject = null;
             SampleGrabber sampGrabber = null;
             try
             {
                 captureGraph = (ICaptureGraphBuilder2)new CaptureGraphBuilder2();
                 graph = (IFilterGraph2)new FilterGraph();
-                captureGraph.SetFiltergraph((IGraphBuilder)graph);
+                captureGraph.SetFiltergraph(graph);
 
                 graph.AddSourceFilterForMoniker(device.Mon, null, device.Name, out IBaseFilter aCap);
                 if (aCap == null)
                     throw (new ApplicationException("Failed creating audio device for moniker"));
 
                 var cpPin = DsFindPin.ByCategory(aCap, PinCategory.Capture, 0);
-                captureGraph.FindInterface(PinCategory.Capture, MediaType.Audio, aCap, typeof(IAMStreamConfig).GUID, out o);
+                captureGraph.FindInterface(PinCategory.Capture, MediaType.Audio, aCap, typeof(IAMStreamConfig).GUID, out sourceObject);
 
                 AMMediaType media = new AMMediaType();
-                if (o != null)
+                if (sourceObject != null)
                 {
-                    IAMStreamConfig videoStreamConfig = (IAMStreamConfig)o;
-                    videoStreamConfig.GetNumberOfCapabilities(out int iCount, out int iSize);
+                    IAMStreamConfig audioStreamConfig = (IAMStreamConfig)sourceObject;
+                    audioStreamConfig.GetNumberOfCapabilities(out int iCount, out int iSize);
                     if (iCount == 0)
                         throw (new ApplicationException("No compatible audio stream found"));
 
@@ -125,7 +125,7 @@ namespace AgentService.ExternalStreams
                     propIndex = Math.Min(iCount - 1, propIndex);
 
                     IntPtr TaskMemPointer = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(iSize);
-                    videoStreamConfig.GetStreamCaps(propIndex, out var mt, TaskMemPointer);
+                    audioStreamConfig.GetStreamCaps(propIndex, out var mt, TaskMemPointer);
                     System.Runtime.InteropServices.Marshal.FreeCoTaskMem(TaskMemPointer);
 
                     // InFormat comes from the chosen capability entry, before it is applied with
@@ -133,12 +133,12 @@ namespace AgentService.ExternalStreams
                     var wav = (WaveFormatEx)System.Runtime.InteropServices.Marshal.PtrToStructure(mt.formatPtr, typeof(WaveFormatEx));
                     EDS.InFormat = new WaveFormat(wav.nSamplesPerSec, wav.wBitsPerSample, wav.nChannels);
 
-                    videoStreamConfig.SetFormat(mt);
+                    audioStreamConfig.SetFormat(mt);
                     DsUtils.FreeAMMediaType(mt);
 
                     var pConfig = (IAMBufferNegotiation)cpPin;
 
-                    videoStreamConfig.GetFormat(out media);
+                    audioStreamConfig.GetFormat(out media);
                     if (media.formatType == FormatType.WaveEx)
                     {
                         var pWF = new WaveFormatEx();
@@ -246,10 +246,10 @@ namespace AgentService.ExternalStreams
                     sampGrabber = null;
                 }
 
-                if (o != null)
+                if (sourceObject != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(o);
-                    o = null;
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(sourceObject);
+                    sourceObject = null;
                 }
                 if (graph != null)
                 {
