@@ -154,8 +154,7 @@ namespace AgentService.ExternalStreams
                         {
                             sourcePin.EnumMediaTypes(out var ipEnum);
                             var mt = new AMMediaType[1];
-                            IntPtr iP = IntPtr.Zero;
-                            ipEnum.Next(1, mt, iP);
+                            ipEnum.Next(1, mt, IntPtr.Zero);
 
                             var v = new VideoInfoHeader();
                             int bestMtIndex = 0;
@@ -175,7 +174,7 @@ namespace AgentService.ExternalStreams
                                         break;
                                     bestMtIndex += 1;
                                 }
-                                ipEnum.Next(1, mt, iP);
+                                ipEnum.Next(1, mt, IntPtr.Zero);
                                 fetch += 1;
                             }
 
@@ -183,8 +182,7 @@ namespace AgentService.ExternalStreams
                             // GetNumberOfCapabilities. The buffer is only scratch here and is
                             // freed straight away.
                             var pSCC = Marshal.AllocCoTaskMem(iSize);
-                            AMMediaType m = null;
-                            videoStreamConfig.GetStreamCaps(fetch, out m, pSCC);
+                            videoStreamConfig.GetStreamCaps(fetch, out var m, pSCC);
                             Marshal.FreeCoTaskMem(pSCC);
                             videoStreamConfig.SetFormat(m);
                             DsUtils.FreeAMMediaType(m);
