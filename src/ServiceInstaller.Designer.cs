@@ -14,7 +14,7 @@ namespace AgentService
             this.InitializeComponent();
             this.Agent.AfterInstall += this.ServiceInstallerAfterInstall;
 
-            // Attach a 'commited' event to the installer.
+            // Attach a 'committed' event to the installer.
             this.Agent.Committed += this.Agent_Committed;
         }
 
